@@ -20,10 +20,12 @@ internal sealed class TechnicianContext : ApplicationContext {
 
 	internal TechnicianContext(bool allowLocal, Func<TechnicianLoginForm>? createLogin = null) {
 		this.allowLocal = allowLocal;
-		string relay = allowLocal ? "ws://127.0.0.1:8080/ws" : "wss://remote.example/ws";
-		this.createLogin = createLogin ?? (() => new TechnicianLoginForm(new AlbedorLogin(), relay, allowLocal));
+		this.createLogin = createLogin ?? (() => new TechnicianLoginForm(new AlbedorLogin(), Relay(allowLocal), allowLocal));
 		Application.Idle += Start;
 	}
+
+	/// <summary>The relay, and the sign-in service on its host; allowLocal means the stand-in here.</summary>
+	internal static string Relay(bool allowLocal) => allowLocal ? "ws://127.0.0.1:8080/ws" : "wss://remote.example/ws";
 
 	/// <summary>
 	/// Fires on the first idle event, after the message loop has started, and unsubscribes so it

@@ -6,6 +6,8 @@
  */
 namespace Velravo;
 
+internal sealed record FileEntry(string Name, bool IsDirectory);
+
 internal sealed record FileListing(string Directory, int Page, bool More, FileEntry[] Entries, string? Error = null);
 
 internal static class FileLocations
@@ -38,6 +40,26 @@ internal static class FileLocations
         if (path.Length is < 3 or > 2048 || !unc && !drive || unc && parts.Length < 2 || parts.Any(part => !IsSafeName(part)))
             throw new IOException("Chemin de fichier Windows invalide.");
         return Path.GetFullPath(path);
+    }
+
+    // "" lists the drives as folders; a folder lists its folders, then its files, a page at a time.
+    internal static FileListing List(string path, int page)
+    {
+        try
+        {
+            if (path.Length == 0)
+                return new FileListing("", 0, false, [.. DriveInfo.GetDrives().Select(drive => new FileEntry(drive.Name, true))]);
+            string directory = LocalPath(path);
+            DirectoryInfo folder = new(directory);
+            FileEntry[] entries = [.. folder.EnumerateDirectories().Select(entry => new FileEntry(entry.Name, true)).OrderBy(entry => entry.Name, StringComparer.OrdinalIgnoreCase)
+                .Concat(folder.EnumerateFiles().Select(entry => new FileEntry(entry.Name, false)).OrderBy(entry => entry.Name, StringComparer.OrdinalIgnoreCase))
+                .Skip(page * PageSize).Take(PageSize + 1)];
+            return new FileListing(directory, page, entries.Length > PageSize, [.. entries.Take(PageSize)]);
+        }
+        catch (Exception error) when (error is IOException or UnauthorizedAccessException or System.Security.SecurityException)
+        {
+            return new FileListing(path, page, false, [], error.Message);
+        }
     }
 
     internal static string Parent(string path)

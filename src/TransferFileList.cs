@@ -42,6 +42,16 @@ internal sealed class TransferFileList : ListBox {
 	}
 
 	/// <summary>
+	/// Mono's Windows Forms has no Control.DeviceDpi, so the screen's DPI stands in for it.
+	/// </summary>
+	private new int DeviceDpi {
+		get {
+			using Graphics screen = Graphics.FromHwnd(IntPtr.Zero);
+			return (int)screen.DpiX;
+		}
+	}
+
+	/// <summary>
 	/// Converts 96-DPI units to device pixels; at 144 DPI, 26 becomes 39.
 	/// </summary>
 	private int Scale(int value) => (int)Math.Round(value * DeviceDpi / 96.0);
