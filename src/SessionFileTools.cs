@@ -55,7 +55,7 @@ internal sealed class SessionFileTools : IDisposable {
 		string source = FileLocations.ExistingFile(localFile);
 		byte[] data = await Task.Run(() => File.ReadAllBytes(source));
 		JObject answer = Succeeded(await RequestAsync(new JObject {
-			["op"] = "put", ["path"] = remoteDirectory.TrimEnd('\\') + "\\" + Path.GetFileName(source),
+			["op"] = "put", ["path"] = remoteDirectory.TrimEnd('\\') + "\\" + WindowsFileName(localFile),
 			["overwrite"] = overwrite, ["data"] = Convert.ToBase64String(data)
 		}));
 		return (bool)answer["done"]!;
@@ -67,7 +67,7 @@ internal sealed class SessionFileTools : IDisposable {
 	/// taken in the meantime gets a number.
 	/// </summary>
 	internal async Task<bool> DownloadAsync(string remoteFile, string localDirectory, bool overwrite) {
-		string target = Path.Combine(FileLocations.LocalPath(localDirectory), Path.GetFileName(remoteFile));
+		string target = Path.Combine(FileLocations.LocalPath(localDirectory), WindowsFileName(remoteFile));
 		JObject answer = Succeeded(await RequestAsync(new JObject { ["op"] = "get", ["path"] = remoteFile }));
 		string partial = target + "." + Guid.NewGuid().ToString("N")[..8] + ".partial";
 		await Task.Run(() => {
@@ -85,6 +85,9 @@ internal sealed class SessionFileTools : IDisposable {
 		});
 		return true;
 	}
+
+	// Both sides name files by Windows paths, which Path splits only on Windows.
+	private static string WindowsFileName(string path) => path[(path.LastIndexOf('\\') + 1)..];
 
 	private static JObject Succeeded(JObject answer) =>
 		answer["error"] is { } error ? throw new IOException((string)error!) : answer;
