@@ -86,6 +86,24 @@ internal sealed class SessionForm : Form {
 			}
 			await ConnectAsync();
 		};
+		// A palette the user closed is only hidden; a click in its window, or bringing the window back
+		// to the front, shows it again where it was. The activation that the palette's own close hands
+		// to this window is no return to it, or the palette could never stay closed.
+		bool closedWhenLeft = false;
+		void ShowClosedPalette() {
+			if (palette is { Visible: false, Owner: not null }) {
+				palette.Show();
+			}
+		}
+		Deactivate += (_, _) => closedWhenLeft = palette is { Visible: false };
+		Activated += (_, _) => {
+			if (closedWhenLeft) {
+				ShowClosedPalette();
+			}
+		};
+		foreach (Control part in new Control[] { this, commands, state, machine }) {
+			part.MouseDown += (_, _) => ShowClosedPalette();
+		}
 		FormClosed += (_, _) => files?.Dispose();
 	}
 

@@ -5,6 +5,7 @@
  * with the settings and both file sides in a temporary folder.
  */
 using System.Diagnostics;
+using System.Reflection;
 
 namespace Velravo.Tests;
 
@@ -54,6 +55,16 @@ internal static class Tests {
 			await Until("la session ouverte sur POSTE-TEST", () => Sessions() == 1);
 			SessionForm first = Open<SessionForm>().Single();
 			Form palette = first.OwnedForms.Single();
+			Point where = palette.Location;
+			first.Invoke(palette.Close);
+			await Until("la palette fermée", () => !palette.Visible);
+			// Without a window manager Mono raises neither the activation that the close hands to the
+			// window nor the click after it, so both are raised on the window's thread.
+			void Raise(string name, EventArgs e) => first.Invoke(() => typeof(Form).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(first, [e]));
+			Raise("OnActivated", EventArgs.Empty);
+			Check(!palette.Visible, "la palette fermée par l’utilisateur reste fermée");
+			Raise("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 300, 250, 0));
+			await Until("la palette rouverte par sa fenêtre", () => palette.Visible && palette.Location == where && first.OwnedForms.Single() == palette);
 			Click(palette, "Transfert de fichiers");
 			await Single<FileTransferForm>();
 
