@@ -123,7 +123,9 @@ internal sealed class TransferFileList : ListBox {
 			graphics.DrawPolygon(outline, page);
 			graphics.DrawLines(outline, [new PointF(10.5f, 1.5f), new PointF(10.5f, 5.5f), new PointF(14.5f, 5.5f)]);
 			if (mark.Length > 0) {
-				graphics.DrawString(mark, badge, outline.Brush, 5, 7);
+				// Pen.Brush hands back a new brush on each read, so it is released here.
+				using Brush markBrush = outline.Brush;
+				graphics.DrawString(mark, badge, markBrush, 5, 7);
 			} else {
 				graphics.DrawLine(outline, 6, 9, 12, 9);
 				graphics.DrawLine(outline, 6, 12, 11, 12);
