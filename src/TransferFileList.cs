@@ -102,7 +102,7 @@ internal sealed class TransferFileList : ListBox {
 			}
 			// Extension matching ignores case. Each tuple holds the mark, the light-theme colour
 			// and the dark-theme colour.
-			var kind = Path.GetExtension(entry.Name).ToLowerInvariant() switch {
+			var (mark, lightColor, darkColor) = Path.GetExtension(entry.Name).ToLowerInvariant() switch {
 				".pdf" => ("P", "#A13B40", "#F5A0A5"),
 				".txt" or ".rtf" or ".md" or ".docx" or ".doc" or ".odt" => ("T", "#2A5D96", "#9DC6F5"),
 				".csv" or ".xlsx" or ".xlsm" or ".xls" or ".ods" => ("+", "#367044", "#A9DEA6"),
@@ -113,10 +113,7 @@ internal sealed class TransferFileList : ListBox {
 				".ps1" or ".py" or ".sql" or ".js" or ".ts" or ".cs" or ".json" or ".xml" or ".html" or ".css" => (">", "#386D76", "#9BD7DF"),
 				_ => ("", "", ""),
 			};
-			string mark = kind.Item1;
-			string markColor = kind.Item2;
-			string darkColor = kind.Item3;
-			using Pen outline = new(mark.Length == 0 ? colors.Muted : ColorTranslator.FromHtml(colors.Dark ? darkColor : markColor), 1.15f) {
+			using Pen outline = new(mark.Length == 0 ? colors.Muted : ColorTranslator.FromHtml(colors.Dark ? darkColor : lightColor), 1.15f) {
 				LineJoin = System.Drawing.Drawing2D.LineJoin.Round
 			};
 			PointF[] page = [new(3.5f, 1.5f), new(10.5f, 1.5f), new(14.5f, 5.5f), new(14.5f, 16.5f), new(3.5f, 16.5f)];
