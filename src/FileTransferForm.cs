@@ -9,7 +9,6 @@
  */
 using System.Drawing;
 using System.IO;
-using Velravo;
 using WinForms = System.Windows.Forms;
 
 namespace Velravo;
